@@ -126,6 +126,8 @@ public class AnnotationCanvas : Canvas
                 // input.
                 _drawing = false;
                 ReleaseMouseCapture();
+                // A box still open is committed first, so a click elsewhere keeps its text.
+                CommitText();
                 PlaceText(p);
                 break;
         }
@@ -190,10 +192,12 @@ public class AnnotationCanvas : Canvas
         switch (el)
         {
             // A line is dropped only if both deltas are under 3 px. A rectangle or ellipse is
-            // dropped if either side is under 3 px.
+            // dropped if either side is under 3 px, or if it was never sized (NaN), and an arrow
+            // if it has no geometry yet.
             case global::System.Windows.Shapes.Line l: return Math.Abs(l.X2 - l.X1) < 3 && Math.Abs(l.Y2 - l.Y1) < 3;
-            case global::System.Windows.Shapes.Rectangle r: return r.Width < 3 || r.Height < 3;
-            case Ellipse en: return en.Width < 3 || en.Height < 3;
+            case global::System.Windows.Shapes.Rectangle r: return double.IsNaN(r.Width) || r.Width < 3 || r.Height < 3;
+            case Ellipse en: return double.IsNaN(en.Width) || en.Width < 3 || en.Height < 3;
+            case Path a: return a.Data == null;
             // A single point means the mouse never moved after the down event.
             case Polyline pl: return pl.Points.Count < 2;
         }
@@ -232,7 +236,9 @@ public class AnnotationCanvas : Canvas
                 _text = null;
             }
         };
-        tb.LostFocus += (s, e) => CommitText();
+        // Only while this box is the open one, so a late LostFocus of a box already committed leaves
+        // the next box alone.
+        tb.LostFocus += (s, e) => { if (_text == tb) CommitText(); };
         // Focus is deferred until the current mouse input has been processed.
         Dispatcher.BeginInvoke(new Action(() => tb.Focus()), System.Windows.Threading.DispatcherPriority.Input);
     }

@@ -71,10 +71,17 @@ public class AnnotationCanvasTests
         Assert.Equal("Look", Assert.IsType<TextBlock>(Assert.Single(canvas.Children)).Text);
 
         canvas.RaiseEvent(Click(UIElement.MouseLeftButtonDownEvent));
-        var blank = Assert.IsType<TextBox>(canvas.Children[1]);
+        var open = Assert.IsType<TextBox>(canvas.Children[1]);
+        open.Text = "here";
+        // A click elsewhere commits the open box, and that box's late LostFocus leaves the new box open.
+        canvas.RaiseEvent(Click(UIElement.MouseLeftButtonDownEvent));
+        open.RaiseEvent(new RoutedEventArgs(UIElement.LostFocusEvent));
+        Assert.Equal("here", Assert.IsType<TextBlock>(canvas.Children[1]).Text);
+        var blank = Assert.IsType<TextBox>(canvas.Children[2]);
         blank.RaiseEvent(new RoutedEventArgs(UIElement.LostFocusEvent));
-        Assert.IsType<TextBlock>(Assert.Single(canvas.Children));
+        Assert.Equal(2, canvas.Children.Count);
 
+        canvas.Undo();
         canvas.Undo();
         Assert.Empty(canvas.Children);
         Assert.False(canvas.CanUndo);
