@@ -26,9 +26,9 @@ public class AnnotationCanvas : Canvas
     private bool _drawing;
     private Point _start;
     private Polyline? _poly;
-    private global::System.Windows.Shapes.Line? _line;
+    private Line? _line;
     private Path? _arrow;
-    private global::System.Windows.Shapes.Rectangle? _rect;
+    private Rectangle? _rect;
     private Ellipse? _ellipse;
     private TextBox? _text;
 
@@ -50,7 +50,7 @@ public class AnnotationCanvas : Canvas
         MouseLeftButtonUp += OnUp;
     }
 
-    public global::System.Windows.Input.Cursor CursorForTool()
+    public Cursor CursorForTool()
         => Tool == AnnoTool.Text ? Cursors.IBeam : (Tool == AnnoTool.None ? Cursors.Arrow : Cursors.Cross);
 
     /// <summary>
@@ -94,7 +94,7 @@ public class AnnotationCanvas : Canvas
                 Children.Add(_poly);
                 break;
             case AnnoTool.Line:
-                _line = new global::System.Windows.Shapes.Line
+                _line = new Line
                 {
                     X1 = p.X, Y1 = p.Y, X2 = p.X, Y2 = p.Y,
                     Stroke = Brush(), StrokeThickness = StrokeW,
@@ -112,7 +112,7 @@ public class AnnotationCanvas : Canvas
                 Children.Add(_arrow);
                 break;
             case AnnoTool.Rect:
-                _rect = new global::System.Windows.Shapes.Rectangle { Stroke = Brush(), StrokeThickness = StrokeW };
+                _rect = new Rectangle { Stroke = Brush(), StrokeThickness = StrokeW };
                 SetLeft(_rect, p.X); SetTop(_rect, p.Y);
                 Children.Add(_rect);
                 break;
@@ -194,8 +194,8 @@ public class AnnotationCanvas : Canvas
             // A line is dropped only if both deltas are under 3 px. A rectangle or ellipse is
             // dropped if either side is under 3 px, or if it was never sized (NaN), and an arrow
             // if it has no geometry yet.
-            case global::System.Windows.Shapes.Line l: return Math.Abs(l.X2 - l.X1) < 3 && Math.Abs(l.Y2 - l.Y1) < 3;
-            case global::System.Windows.Shapes.Rectangle r: return double.IsNaN(r.Width) || r.Width < 3 || r.Height < 3;
+            case Line l: return Math.Abs(l.X2 - l.X1) < 3 && Math.Abs(l.Y2 - l.Y1) < 3;
+            case Rectangle r: return double.IsNaN(r.Width) || r.Width < 3 || r.Height < 3;
             case Ellipse en: return double.IsNaN(en.Width) || en.Width < 3 || en.Height < 3;
             case Path a: return a.Data == null;
             // A single point means the mouse never moved after the down event.
@@ -331,7 +331,7 @@ public class AnnotationCanvas : Canvas
         var red = Color.FromRgb(0xEF, 0x44, 0x44);
         var blue = Color.FromRgb(0x3B, 0x82, 0xF6);
 
-        var r = new global::System.Windows.Shapes.Rectangle { Stroke = new SolidColorBrush(blue), StrokeThickness = 4, Width = 180, Height = 78 };
+        var r = new Rectangle { Stroke = new SolidColorBrush(blue), StrokeThickness = 4, Width = 180, Height = 78 };
         SetLeft(r, 56); SetTop(r, 150);
         // Demo shapes go through Commit, so they are undoable like user marks and clear any redo
         // entries.
