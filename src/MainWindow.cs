@@ -28,7 +28,7 @@ public class MainWindow : Window
         canvas.Cursor = canvas.CursorForTool();
 
         // The canvas's default red and the two other colours of its sample marks.
-        foreach (var c in new[] { Color.FromRgb(0xEF, 0x44, 0x44), Color.FromRgb(0x3B, 0x82, 0xF6), Color.FromRgb(0xFD, 0xE0, 0x47) })
+        foreach (var c in new[] { canvas.Color, Color.FromRgb(0x3B, 0x82, 0xF6), Color.FromRgb(0xFD, 0xE0, 0x47) })
         {
             var b = new Button { Background = new SolidColorBrush(c), Width = 24, Margin = new Thickness(4) };
             b.Click += (s, e) => canvas.Color = c;
